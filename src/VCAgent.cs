@@ -171,7 +171,6 @@ namespace VCAgent
         /// </summary>
         static bool FindVcaAdapter()
         {
-            string PNPDeviceID = "";
             int net_drivers_found = 0;
             try
             {
@@ -183,6 +182,7 @@ namespace VCAgent
                 // Not only Description is used, because more than one net adapter with the same description can be avaliable
                 foreach (ManagementObject mo in moc)
                 {
+                    string PNPDeviceID = "";
                     if (mo["PNPDeviceID"] != null)
                     {
                         PNPDeviceID = mo.GetPropertyValue("PNPDeviceID").ToString();
