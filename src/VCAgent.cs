@@ -25,6 +25,7 @@ namespace VCAgent
 
         private Thread state_manager_t;
         private Thread net_config_t;
+        private static ManagementEventWatcher eventWatcher;
         private IContainer components = null;
 
         /// <summary>
@@ -547,7 +548,7 @@ namespace VCAgent
                 // MICEVENT_RequestVCAgent is a class in root\wmi, which is why the scope above
                 // names that namespace.
                 WqlEventQuery query = new WqlEventQuery("SELECT * FROM MICEVENT_RequestVCAgent");
-                ManagementEventWatcher eventWatcher = new ManagementEventWatcher(scope, query);
+                eventWatcher = new ManagementEventWatcher(scope, query);
                 //attach an event handler, which will trigger the second we get any event from the watcher
                 eventWatcher.EventArrived += new EventArrivedEventHandler(HandleVCAgentCmd);
                 //start listening for events
@@ -622,6 +623,8 @@ namespace VCAgent
         /// </summary>
         protected override void OnStop()
         {
+            if (eventWatcher != null)
+                eventWatcher.Stop();
             if (net_config_t != null && net_config_t.IsAlive)
             {
                 net_config_t.Abort();

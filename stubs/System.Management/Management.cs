@@ -200,12 +200,13 @@ namespace System.Management
     public class EventArrivedEventArgs : EventArgs { }
 
     /// <summary>
-    /// After Start, looks every 100 ms into STUB_ROOT/<namespace>/<EventClass>/: each file that
-    /// appears there is one event, removed and raised once.
+    /// After Start and until Stop, looks every 100 ms into STUB_ROOT/<namespace>/<EventClass>/: each
+    /// file that appears there is one event, removed and raised once.
     /// </summary>
     public class ManagementEventWatcher
     {
         private readonly string folder;
+        private volatile bool stopped;
 
         public event EventArrivedEventHandler EventArrived;
 
@@ -218,10 +219,10 @@ namespace System.Management
         {
             Thread watcher = new Thread(() =>
             {
-                while (true)
+                while (!stopped)
                 {
                     Thread.Sleep(100);
-                    if (!Directory.Exists(folder))
+                    if (stopped || !Directory.Exists(folder))
                         continue;
                     foreach (string file in Directory.GetFiles(folder).OrderBy(f => f, StringComparer.Ordinal))
                     {
@@ -233,5 +234,7 @@ namespace System.Management
             watcher.IsBackground = true;
             watcher.Start();
         }
+
+        public void Stop() { stopped = true; }
     }
 }
