@@ -142,6 +142,14 @@ namespace VCAgent
                             // the thread.
                             if (ret_code != 0)
                                 throw new ManagementException("Error initializing IP address for network adapter, return code: " + ret_code);
+                            if (wmi_net.netConfigData.gateway != "")
+                            {
+                                ManagementBaseObject gwParams = mo.GetMethodParameters("SetGateways");
+                                gwParams["DefaultIPGateway"] = new string[] { wmi_net.netConfigData.gateway };
+                                ret_code = (uint)mo.InvokeMethod("SetGateways", gwParams, null)["ReturnValue"];
+                                if (ret_code != 0)
+                                    throw new ManagementException("Error setting gateway for network adapter, return code: " + ret_code);
+                            }
                             EventLog.WriteEntry(Defines.programName, "static network connection established", EventLogEntryType.Information);
                             net_adapter_configured = false;
                             break;

@@ -111,12 +111,13 @@ namespace System.Management
     }
 
     /// <summary>
-    /// An instance folder, read when it is found. IPAddress and IPSubnet are arrays, one element a
-    /// line. The methods of Win32_NetworkAdapterConfiguration stand for Windows' network stack.
+    /// An instance folder, read when it is found. IPAddress, IPSubnet and DefaultIPGateway are
+    /// arrays, one element a line. The methods of Win32_NetworkAdapterConfiguration stand for
+    /// Windows' network stack.
     /// </summary>
     public class ManagementObject : ManagementBaseObject
     {
-        private static readonly string[] arrayProperties = { "IPAddress", "IPSubnet" };
+        private static readonly string[] arrayProperties = { "IPAddress", "IPSubnet", "DefaultIPGateway" };
         private readonly string folder;
 
         internal ManagementObject(string folder)
@@ -171,6 +172,14 @@ namespace System.Management
                     this["IPSubnet"] = masks;
                     this["DHCPEnabled"] = "FALSE";
                 }
+            }
+            else if (methodName == "SetGateways")
+            {
+                string[] gateways = (string[])inParameters["DefaultIPGateway"];
+                if (gateways.All(IsDottedIPv4))
+                    this["DefaultIPGateway"] = gateways;
+                else
+                    code = 71;
             }
             else if (methodName == "RenewDHCPLease")
             {
