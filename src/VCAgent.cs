@@ -439,7 +439,7 @@ namespace VCAgent
         {
             try
             {
-                if (wmi.Cmd == 0) // No Command (command was not written yet in Guest OS)
+                if (wmi.Cmd == cmd.VCA_NO_COMMAND) // No Command (command was not written yet in Guest OS)
                 {
                     return;
                 }
