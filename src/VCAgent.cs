@@ -79,10 +79,10 @@ namespace VCAgent
         {
             EventLog.WriteEntry(Defines.programName, "SetupNetworkAdapter started", EventLogEntryType.Information);
 
-            bool net_adapter_configured = true;
+            bool net_adapter_not_configured = true;
             // The loop keeps going while this flag is true; only a successful DHCP or static setup
             // clears it.
-            while (net_adapter_configured)
+            while (net_adapter_not_configured)
             {
                 try
                 {
@@ -113,7 +113,7 @@ namespace VCAgent
                             if (ret_code != 0)
                                 throw new ManagementException("Error when enabling DHCP for network adapter, return code: " + ret_code);
                             EventLog.WriteEntry(Defines.programName, "dynamic network connection established", EventLogEntryType.Information);
-                            net_adapter_configured = false;
+                            net_adapter_not_configured = false;
                             break;
                         }
                         else if (wmi_net.netConfigData.ip != "")
@@ -151,7 +151,7 @@ namespace VCAgent
                                     throw new ManagementException("Error setting gateway for network adapter, return code: " + ret_code);
                             }
                             EventLog.WriteEntry(Defines.programName, "static network connection established", EventLogEntryType.Information);
-                            net_adapter_configured = false;
+                            net_adapter_not_configured = false;
                             break;
                         }
                     }
