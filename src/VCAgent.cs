@@ -243,7 +243,7 @@ namespace VCAgent
                 {
                     object IPAddress = mo.GetPropertyValue("IPAddress");
                     if (IPAddress != null)
-                        ip_address = ((string[])mo["IPAddress"])[0].ToString();
+                        ip_address = ((string[])IPAddress)[0];
                     else
                         ip_address = "";
                 }
