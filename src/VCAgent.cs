@@ -29,7 +29,7 @@ namespace VCAgent
         private IContainer components = null;
 
         /// <summary>
-        /// Stays INTERNAL_FAILURE until FindVcaAdapter first matches an adapter. Nothing shown ever
+        /// Stays INTERNAL_FAILURE until FindVcaAdapter first matches an adapter. Nothing ever
         /// resets it, so a later lookup with no match keeps the previous index.
         /// </summary>
         private static int interface_index = Defines.INTERNAL_FAILURE;
